@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Jalmenex.OnlineDebugOpenHost
+{
+    public interface IAttemptTimeoutProvider
+    {
+        IEnumerable<int> GetTimeoutBetweenAttempts();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Jalmenex.OnlineDebugOpenHost
+{
+    public interface ICommandResponceParser
+    {
+        CommandResponce Parse(IEnumerable<byte> data);
+    }
+}

@@ -1,0 +1,8 @@
+using Jalmenex.General;
+
+namespace Jalmenex.OnlineDebugOpenHost.Events
+{
+    public sealed class CommandBlockWasWrited : DomainEvent
+    {
+    }
+}
