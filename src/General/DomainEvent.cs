@@ -1,0 +1,6 @@
+namespace Jalmenex.General
+{
+    public abstract class DomainEvent
+    {
+    }
+}
