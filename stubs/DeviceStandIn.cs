@@ -50,31 +50,31 @@ namespace Jalmenex.OnlineDebugOpenHost.Stubs
         {
             switch (commandNumber)
             {
-                case ReadDebugInfoCommand.Number:
+                case 2: // ReadDebugInfo
                     return new[] { (byte)DebugCommandStatus.Ok, (byte)_version.Major, (byte)_version.Minor, (byte)_version.Build }
                         .Concat(BitConverter.GetBytes(_commandBufferSize))
                         .Concat(BitConverter.GetBytes(_inputBufferSize));
-                case StartDebugModeCommand.Number:
+                case 3: // StartDebugMode
                     return Status(DebugCommandStatus.Ok);
-                case WriteUserProgramCommandBlock.Number:
+                case 4: // WriteUserProgramCommandBlock
                     return Write(BitConverter.ToUInt16(data, 0), data[2], data.Skip(3).ToArray());
-                case VerifyCommand.Number:
+                case 1: // Verify
                     if (_commandBlocks.Count == 0)
                     {
                         return Status(DebugCommandStatus.ProgramNotExist);
                     }
                     var crc = Crc32.HashToUInt32(_commandBlocks.Values.SelectMany(block => block).ToArray());
                     return Status(DebugCommandStatus.Ok).Concat(BitConverter.GetBytes(crc));
-                case RunProgramCommand.Number:
+                case 8: // RunProgram
                     return Status(_commandBlocks.Count == 0 ? DebugCommandStatus.CommandNotExecuted : DebugCommandStatus.Ok);
-                case UpdateDataCommand.Number:
+                case 5: // UpdateData
                     var lastBlock = _commandBlocks.TryGetValue(_lastWrittenBlock, out var block) ? block.ToArray() : new byte[0];
                     _snapshot = new[] { _lastWrittenBlock }
                         .Concat(BitConverter.GetBytes((ushort)lastBlock.Length))
                         .Concat(lastBlock)
                         .ToArray();
                     return Status(DebugCommandStatus.Ok);
-                case ReadDataCommand.Number:
+                case 6: // ReadData
                     return _snapshot == null ? Status(DebugCommandStatus.DataNotReady) : Status(DebugCommandStatus.Ok).Concat(_snapshot);
                 default:
                     return Status(DebugCommandStatus.Unknown);
