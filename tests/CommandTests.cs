@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO.Hashing;
 using System.Linq;
 using System.Threading;
@@ -17,7 +18,7 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
     {
         private static readonly CommandResponceParser Parser = new CommandResponceParser();
         private static readonly CancellationToken None = CancellationToken.None;
-        private static readonly Waits TwoWaits = new Waits();
+        private static readonly Waits TwoWaits = new Waits(1, 1);
 
         [Fact]
         public async Task ReadDebugInfo_ReturnsWhatTheDeviceReports()
@@ -133,6 +134,9 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
 
         [Theory]
         [InlineData(VerifyCommand.Number, 3)]
+        [InlineData(ReadDebugInfoCommand.Number, 3)]
+        [InlineData(StartDebugModeCommand.Number, 3)]
+        [InlineData(RunProgramCommand.Number, 3)]
         [InlineData(WriteUserProgramCommandBlock.Number, 2)]
         [InlineData(UpdateDataCommand.Number, 2)]
         [InlineData(ReadDataCommand.Number, 2)]
@@ -143,6 +147,27 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
             await Assert.ThrowsAsync<CommandNotAcceptedException>(() => Run(command, transport));
 
             Assert.Equal(attempts, transport.Sent.Count);
+        }
+
+        [Theory]
+        [InlineData(WriteUserProgramCommandBlock.Number, DebugCommandStatus.CommandNotExecuted, 0)]
+        [InlineData(WriteUserProgramCommandBlock.Number, DebugCommandStatus.Ok, 0x40)]
+        [InlineData(UpdateDataCommand.Number, DebugCommandStatus.CommandNotExecuted, 0)]
+        [InlineData(UpdateDataCommand.Number, DebugCommandStatus.Ok, 0x40)]
+        [InlineData(ReadDataCommand.Number, DebugCommandStatus.DataNotReady, 0)]
+        [InlineData(ReadDataCommand.Number, DebugCommandStatus.Ok, 0x40)]
+        public async Task DeviceNotReadyYet_IsTriedAgainAfterTheWait(byte command, DebugCommandStatus status, int otherCommand)
+        {
+            var clock = new Stopwatch();
+            var transport = new Transport(request =>
+            {
+                clock.Start();
+                return clock.ElapsedMilliseconds < 50 ? Answer(request[0] ^ otherCommand, status) : Ok(request);
+            });
+
+            await Run(command, transport, new Waits(100, 100));
+
+            Assert.Equal(2, transport.Sent.Count);
         }
 
         [Theory]
@@ -227,8 +252,9 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
             return device;
         }
 
-        private static Task Run(byte command, IDebuggingTransport transport)
+        private static Task Run(byte command, IDebuggingTransport transport, Waits waits = null)
         {
+            waits = waits ?? TwoWaits;
             switch (command)
             {
                 case VerifyCommand.Number:
@@ -241,11 +267,11 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
                     return new RunProgramCommand(transport, Parser).Execute(None);
                 case WriteUserProgramCommandBlock.Number:
                     return new WriteUserProgramCommandBlock(transport, Parser, new DeviceDebugInfo(new Version(1, 0, 0), 32, 4))
-                        .Execute(new Block(1, 2, 3), 0, TwoWaits, None);
+                        .Execute(new Block(1, 2, 3), 0, waits, None);
                 case UpdateDataCommand.Number:
-                    return new UpdateDataCommand(transport, Parser).Execute(TwoWaits, None);
+                    return new UpdateDataCommand(transport, Parser).Execute(waits, None);
                 default:
-                    return new ReadDataCommand(transport, Parser).Execute(TwoWaits, None);
+                    return new ReadDataCommand(transport, Parser).Execute(waits, None);
             }
         }
 
@@ -294,9 +320,16 @@ namespace Jalmenex.OnlineDebugOpenHost.Tests
 
         private sealed class Waits : IAttemptTimeoutProvider
         {
+            private readonly int[] _waits;
+
+            public Waits(params int[] waits)
+            {
+                _waits = waits;
+            }
+
             public IEnumerable<int> GetTimeoutBetweenAttempts()
             {
-                return new[] { 1, 1 };
+                return _waits;
             }
         }
 

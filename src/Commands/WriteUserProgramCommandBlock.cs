@@ -79,21 +79,11 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                         {
                             throw new CommandNotAcceptedException();
                         }
-                        attemptsLeft--;
-                        attemptNumber++;
-                        continue;
                     }
-
-                    bool isCommandCompleted = IsCommandCompleted(parsedResponce.Status, 
-                        attemptsLeft == 1);
-
-                    if(isCommandCompleted)
+                    else if(IsCommandCompleted(parsedResponce.Status, attemptsLeft == 1))
                     {
                         return;
                     }
-                    attemptsLeft--;
-                    attemptNumber++;
-                    continue;
                 }
                 catch (AggregateException e)
                 {

@@ -38,16 +38,14 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                     {
                         if (isLast)
                             throw new CommandNotAcceptedException();
-                        continue;
                     }
-
-                    if (!IsCommandCompleted(parsedResponse.Status, isLast))
-                        continue;
-
-                    var forParse = parsedResponse.GetCustomData().ToArray();
-                    return forParse.Length < 3
-                        ? throw new InvalidResponseException()
-                        : (forParse[0], BitConverter.ToUInt16(forParse, 1), forParse.Skip(3).ToArray());
+                    else if (IsCommandCompleted(parsedResponse.Status, isLast))
+                    {
+                        var forParse = parsedResponse.GetCustomData().ToArray();
+                        return forParse.Length < 3
+                            ? throw new InvalidResponseException()
+                            : (forParse[0], BitConverter.ToUInt16(forParse, 1), forParse.Skip(3).ToArray());
+                    }
                 }
                 catch (AggregateException ex)
                 {

@@ -33,10 +33,12 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
 
                     var receivedHeader = commandResponce.GetHeader();
                     HandleToggleBit(header, receivedHeader);
-                    if (!IsCommandAccepted(header, receivedHeader) && isLastAttempt)
-                        throw new CommandNotAcceptedException();
-
-                    if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
+                    if (!IsCommandAccepted(header, receivedHeader))
+                    {
+                        if (isLastAttempt)
+                            throw new CommandNotAcceptedException();
+                    }
+                    else if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
                     {
                         var responseBytes = commandResponce.GetCustomData().ToArray();
                         if (responseBytes.Length < 7)

@@ -32,10 +32,12 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
 
                     var receivedHeader = commandResponce.GetHeader();
                     HandleToggleBit(header, receivedHeader);
-                    if (!IsCommandAccepted(header, receivedHeader) && isLastAttempt)
-                        throw new CommandNotAcceptedException();
-
-                    if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
+                    if (!IsCommandAccepted(header, receivedHeader))
+                    {
+                        if (isLastAttempt)
+                            throw new CommandNotAcceptedException();
+                    }
+                    else if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
                         return;
                 }
                 catch (AggregateException ex)

@@ -41,14 +41,9 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                     {
                         if (isLastAttempt)
                             throw new CommandNotAcceptedException();
-
-                        continue;
                     }
-
-                    if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
+                    else if (IsCommandCompleted(commandResponce.Status, isLastAttempt))
                         return;
-
-                    continue;
                 }
                 catch (AggregateException ex)
                 {
