@@ -21,10 +21,10 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
         public async Task<(byte, ushort, byte[])> Execute(IAttemptTimeoutProvider attemptTimeoutProvider,
                                                           CancellationToken token)
         {
-            var attempts = attemptTimeoutProvider.GetTimeoutBetweenAttempts().ToList();
-            for (int i = 0; i < attempts.Count; i++)
+            var timeouts = attemptTimeoutProvider.GetTimeoutBetweenAttempts().ToList();
+            for (int i = 0; i < timeouts.Count; i++)
             {
-                var isLast = i == attempts.Count - 1;
+                var isLast = i == timeouts.Count - 1;
                 try
                 {
                     var currentHeader = CreateHeader(Number);
@@ -41,10 +41,10 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                     }
                     else if (IsCommandCompleted(parsedResponse.Status, isLast))
                     {
-                        var forParse = parsedResponse.GetCustomData().ToArray();
-                        return forParse.Length < 3
+                        var responseBytes = parsedResponse.GetCustomData().ToArray();
+                        return responseBytes.Length < 3
                             ? throw new InvalidResponseException()
-                            : (forParse[0], BitConverter.ToUInt16(forParse, 1), forParse.Skip(3).ToArray());
+                            : (responseBytes[0], BitConverter.ToUInt16(responseBytes, 1), responseBytes.Skip(3).ToArray());
                     }
                 }
                 catch (AggregateException ex)
@@ -55,7 +55,7 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                 // чтобы не тупить вхолостую на последней возможности отправить пакет данных
                 // перенесли таймаут между попытками в конец итерации
                 
-                await TaskEx.Delay(attempts[i], token);
+                await TaskEx.Delay(timeouts[i], token);
             }
 
             throw new TimeoutException();
