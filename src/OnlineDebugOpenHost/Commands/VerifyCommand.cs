@@ -44,8 +44,7 @@ namespace Jalmenex.OnlineDebugOpenHost.Commands
                         if (responseBytes.Length < 4)
                             throw new InvalidResponseException();
 
-                        var programCrc32 = BitConverter.ToUInt32(responseBytes, 0);
-                        return programCrc32;
+                        return BitConverter.ToUInt32(responseBytes, 0);
                     }
                 }
                 catch (AggregateException ex)
